@@ -69,7 +69,7 @@ namespace SignalRServer
             // Generate a new uniqueID and scrambled rtData
             _guid = System.Guid.NewGuid().ToString();
             guid = _guid;
-            string url = "http://realtime-api.example/signalR";
+            string url = Environment.GetEnvironmentVariable("SIGNALR_URL") ?? "http://realtime-api.example/signalR";
             string scrambledRtData = Scramble(rtData);
             rtData = scrambledRtData;
 
