@@ -15,24 +15,17 @@ class Program
         if (!connected)
             return;
 
-        // GetData hands on one message at a time: GetStore waits for the search results.
-        var searched = new ManualResetEvent(false);
         var reader = new Thread(() =>
         {
             string str = null;
             int type;
             while ((type = proxy.GetData(ref str)) != 3)
-            {
                 Console.WriteLine("GetData " + type + ": " + str);
-                if (type == 1)
-                    searched.Set();
-            }
             Console.WriteLine("GetData 3: exit");
         });
         reader.Start();
 
         proxy.Search(args[1]);
-        searched.WaitOne(5000);
         proxy.GetStore(args[2]);
         Console.ReadLine();
         proxy.ExitThread();

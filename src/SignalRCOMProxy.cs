@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.AspNet.SignalR.Client.Hubs;
@@ -46,10 +47,10 @@ namespace SignalRServer
         const int MANU_INFO_RECEIVED = 2;
         const int EXIT = 3;
 
-        static Semaphore semReceivedData = new Semaphore(0, 3);
-        static Semaphore semExit = new Semaphore(0, 3);
-        static Semaphore semReceivedManufacturersList = new Semaphore(0, 3);
-        static Semaphore semReceivedManufacturerInfo = new Semaphore(0, 3);
+        static Semaphore semReceivedData = new Semaphore(0, int.MaxValue);
+        static Semaphore semExit = new Semaphore(0, int.MaxValue);
+        static Semaphore semReceivedManufacturersList = new Semaphore(0, int.MaxValue);
+        static Semaphore semReceivedManufacturerInfo = new Semaphore(0, int.MaxValue);
 
 
         // Add a handle to the solution's semaphores
@@ -58,9 +59,13 @@ namespace SignalRServer
                 semReceivedManufacturerInfo,
                 semExit};
 
+        // Messages by type, until GetData hands them on
+        static ConcurrentQueue<string>[] receivedMessages = {new ConcurrentQueue<string>(), new ConcurrentQueue<string>(), new ConcurrentQueue<string>()};
+
         private string m_string_property;
         private string _guid;
         private IHubProxy _serverHub;
+        private HubConnection _connection;
 
         public bool ConnectToSignalR(ref string guid, ref string rtData)
         {
@@ -73,7 +78,9 @@ namespace SignalRServer
             string scrambledRtData = Scramble(rtData);
             rtData = scrambledRtData;
 
-            var connection = new HubConnection(url);
+            if (_connection != null)
+                _connection.Dispose();
+            var connection = _connection = new HubConnection(url);
 
             _serverHub = connection.CreateHubProxy("Kubus");
 
@@ -82,19 +89,19 @@ namespace SignalRServer
 
                 if (messageType == "data-system")
                 {
-                    m_string_property = message;
+                    receivedMessages[DATA_RECEIVED].Enqueue(message);
                     semReceivedData.Release();
                 }
 
                 else if (messageType == "data-search")
                 {
-                    m_string_property = message;
+                    receivedMessages[MANU_LIST_RECEIVED].Enqueue(message);
                     semReceivedManufacturersList.Release();
                 }
 
                 else if (messageType == "data-store")
                 {
-                    m_string_property = message;
+                    receivedMessages[MANU_INFO_RECEIVED].Enqueue(message);
                     semReceivedManufacturerInfo.Release ();
                 }
                 
@@ -115,11 +122,20 @@ namespace SignalRServer
             {
                 bReturn = true;
 
-                _serverHub.Invoke("Subscribe", _guid, "kubus");
-
+                try
+                {
+                    _serverHub.Invoke("Subscribe", _guid, "kubus").Wait();
+                }
+                catch
+                {
+                    bReturn = false;
+                }
             }
             else
                 bReturn = false;
+
+            if (!bReturn)
+                connection.Dispose();
 
 
             return (bReturn);
@@ -133,17 +149,17 @@ namespace SignalRServer
 
             if (tmp == DATA_RECEIVED)
             {
-                str = m_string_property;
+                receivedMessages[DATA_RECEIVED].TryDequeue(out str);
             }
 
             if (tmp == MANU_LIST_RECEIVED)
             {
-                str = m_string_property;
+                receivedMessages[MANU_LIST_RECEIVED].TryDequeue(out str);
             }
 
             if (tmp == MANU_INFO_RECEIVED)
             {
-                str = m_string_property;
+                receivedMessages[MANU_INFO_RECEIVED].TryDequeue(out str);
             }
             
             return tmp;

@@ -109,9 +109,13 @@ public class SignalRCOMProxyTests
     {
         string guid = null, rtData = "", str;
         var proxy = Connect(ref guid, ref rtData);
-        Assert.True(SpinWait.SpinUntil(() => RealtimeServer.Program.Push(guid + " stock updated"), 5000));
+        Assert.True(RealtimeServer.Program.Push(guid + " stock updated"));
+        Assert.True(RealtimeServer.Program.Push(guid + " prices changed"));
+        Assert.True(SpinWait.SpinUntil(() => proxy.string_property == "prices changed", 5000));
         Assert.Equal(0, GetData(proxy, out str));
         Assert.Equal("stock updated", str);
+        Assert.Equal(0, GetData(proxy, out str));
+        Assert.Equal("prices changed", str);
     }
 
     [Fact]
