@@ -145,24 +145,24 @@ namespace SignalRServer
         public int GetData(ref string str)
         {
             // Use WaitAny to determine whether there is any event in the solution
-            int tmp = WaitHandle.WaitAny(handles);
+            int signaled = WaitHandle.WaitAny(handles);
 
-            if (tmp == DATA_RECEIVED)
+            if (signaled == DATA_RECEIVED)
             {
                 receivedMessages[DATA_RECEIVED].TryDequeue(out str);
             }
 
-            if (tmp == MANU_LIST_RECEIVED)
+            if (signaled == MANU_LIST_RECEIVED)
             {
                 receivedMessages[MANU_LIST_RECEIVED].TryDequeue(out str);
             }
 
-            if (tmp == MANU_INFO_RECEIVED)
+            if (signaled == MANU_INFO_RECEIVED)
             {
                 receivedMessages[MANU_INFO_RECEIVED].TryDequeue(out str);
             }
             
-            return tmp;
+            return signaled;
         }
 
         public void ExitThread()
