@@ -75,8 +75,7 @@ namespace SignalRServer
             _guid = System.Guid.NewGuid().ToString();
             guid = _guid;
             string url = Environment.GetEnvironmentVariable("SIGNALR_URL") ?? "http://realtime-api.example/signalR";
-            string scrambledRtData = Scramble(rtData);
-            rtData = scrambledRtData;
+            rtData = Scramble(rtData);
 
             if (_connection != null)
                 _connection.Dispose();
